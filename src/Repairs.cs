@@ -6,38 +6,26 @@ using Mono.Cecil.Rocks;
 
 namespace ValheimThreeCompatibility {
   /// <summary>
-  /// Points a mod's calls into the game at the game's current methods, since the game has since
-  /// added optional parameters that the mod's build does not pass.
+  /// The game has since given methods optional parameters that the mod's build does not pass.
   /// </summary>
   public class Repairs {
-    private readonly AssemblyDefinition target;
-    private readonly AssemblyDefinition game;
+    private readonly AssemblyDefinition target, game;
 
     public Repairs(AssemblyDefinition target, AssemblyDefinition game) {
       this.target = target;
       this.game = game;
     }
 
-    public void Creature() {
-      Retarget();
-    }
-
-    public void Terrain() {
-      Retarget();
-    }
-
-    public void Teleport() {
-      Retarget();
-    }
+    public void Creature() => Retarget();
+    public void Terrain() => Retarget();
+    public void Teleport() => Retarget();
 
     /// <summary>
     /// Edits only the method bodies in memory, and writing the assembly out is left to the caller.
-    /// A call the game no longer matches throws unless exactly one game method extends it with
-    /// defaults.
     /// </summary>
     private void Retarget() {
       foreach (var method in target.MainModule.GetTypes().SelectMany(t => t.Methods).Where(m => m.HasBody)) {
-        var changed = false;
+        method.Body.SimplifyMacros();
         foreach (var call in method.Body.Instructions.ToArray()) {
           var old = call.Operand as MethodReference;
           if (old == null || !String.Equals(old.DeclaringType.Scope.Name, game.Name.Name, StringComparison.Ordinal))
@@ -49,9 +37,6 @@ namespace ValheimThreeCompatibility {
           var current = matches.Where(m => m.Parameters.Skip(old.Parameters.Count).All(p => p.HasConstant)).ToArray();
           if (current.Length != 1)
             throw new InvalidOperationException("No single game method takes the call to " + old.FullName + ".");
-          if (!changed)
-            method.Body.SimplifyMacros();
-          changed = true;
           var loads = current[0].Parameters.Skip(old.Parameters.Count).Select(p => Load(p.Constant)).ToList();
           loads.Add(Instruction.Create(call.OpCode, target.MainModule.ImportReference(current[0])));
           // The call becomes the first load, so that branches to the call still reach the loads.
@@ -60,22 +45,18 @@ namespace ValheimThreeCompatibility {
           for (var n = loads.Count - 1; n > 0; n--)
             method.Body.GetILProcessor().InsertAfter(call, loads[n]);
         }
-        if (changed)
-          method.Body.OptimizeMacros();
+        method.Body.OptimizeMacros();
       }
     }
 
     /// <summary>
-    /// Loads a parameter's default as the compiler would have at a call that left it out.
+    /// Loads a default as the compiler would have at a call that left it out.
     /// </summary>
-    private static Instruction Load(object value) {
-      if (value == null)
-        return Instruction.Create(OpCodes.Ldnull);
-      if (value is string)
-        return Instruction.Create(OpCodes.Ldstr, (string)value);
-      if (value is float)
-        return Instruction.Create(OpCodes.Ldc_R4, (float)value);
-      return Instruction.Create(OpCodes.Ldc_I4, Convert.ToInt32(value));
-    }
+    private static Instruction Load(object value) => value switch {
+      null => Instruction.Create(OpCodes.Ldnull),
+      string text => Instruction.Create(OpCodes.Ldstr, text),
+      float number => Instruction.Create(OpCodes.Ldc_R4, number),
+      _ => Instruction.Create(OpCodes.Ldc_I4, Convert.ToInt32(value)),
+    };
   }
 }

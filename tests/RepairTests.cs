@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using ValheimThreeCompatibility;
@@ -17,48 +20,51 @@ public class RepairTests {
   [Fact]
   public void FaultyBuildLoadsTheNewDefaultAndCallsTheGamesMethod() {
     var mod = Mod();
-    var body = mod.MainModule.GetType("Mod").Methods[0].Body.Instructions;
-    var heal = body[1].Operand;
+    var body = mod.MainModule.Types[0].Methods[0].Body.Instructions;
     Assert.True(RepairCatalog.TryGet("creaturelevelcontrol.dll", Faulty.ToLowerInvariant(), out var repair));
-    repair(mod, Game(true));
-    Assert.Same(heal, body[1].Operand);
-    Assert.Equal(1.5f, body[3].Operand);
-    Assert.Equal("System.Void Character::Damage(System.Int32,System.Single)", ((MethodReference)body[4].Operand).FullName);
+    repair(mod, Game(2));
+    Assert.Equal(1.5f, body[1].Operand);
+    Assert.Equal("System.Void Character::Damage(System.Int32,System.Single)", ((MethodReference)body[2].Operand).FullName);
   }
 
   [Fact]
   public void RepairThrowsWhereTheGameHasNoSuchMethod() {
     RepairCatalog.TryGet("CreatureLevelControl.dll", Faulty, out var repair);
-    Assert.Throws<InvalidOperationException>(() => repair(Mod(), Game(false)));
+    Assert.Throws<InvalidOperationException>(() => repair(Mod(), Game(0)));
   }
 
-  /// <summary>The game, where Damage has gained an optional float, or is gone.</summary>
-  static AssemblyDefinition Game(bool hasDamage) {
+  [Fact]
+  public void PatcherTellsTheHashOfAnUnknownBuildAndLeavesItAlone() {
+    Paths.PluginPath = Directory.CreateTempSubdirectory().FullName;
+    var file = Directory.CreateDirectory(Paths.PluginPath + "/mod").FullName + "/CreatureLevelControl.dll";
+    File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+    var output = new StringWriter();
+    Console.SetOut(output);
+    Patcher.Patch(Game(2));
+    Assert.Equal("CLLCCompatibility 1.0.3: no repair is known for " + file + " with SHA-256 039058C6F2C0CB492C533B0A4D14EF77CC0F78ABCCCED5287D84A1A2011CFB81" + Environment.NewLine, output.ToString());
+    Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(file));
+  }
+
+  /// <summary>The game without Damage, as the mod knew it, or with an optional float added.</summary>
+  static AssemblyDefinition Game(int damageParameters) {
     var module = ModuleDefinition.CreateModule("assembly_valheim", ModuleKind.Dll);
     var type = new TypeDefinition("", "Character", TypeAttributes.Public, module.TypeSystem.Object);
     module.Types.Add(type);
-    type.Methods.Add(Method(module, "Heal", module.TypeSystem.Int32));
-    if (hasDamage) {
-      type.Methods.Add(Method(module, "Damage", module.TypeSystem.Int32, module.TypeSystem.Single));
-      type.Methods[1].Parameters[1].Constant = 1.5f;
-    }
+    if (damageParameters > 0)
+      type.Methods.Add(Method(module, "Damage", new[] { module.TypeSystem.Int32, module.TypeSystem.Single }.Take(damageParameters).ToArray()));
+    if (damageParameters > 1)
+      type.Methods[0].Parameters[1].Constant = 1.5f;
     return module.Assembly;
   }
 
-  /// <summary>The mod as built against the old game: Run calls Heal(1) and Damage(1).</summary>
+  /// <summary>The mod as built against the old game: it calls Damage(1).</summary>
   static AssemblyDefinition Mod() {
     var module = ModuleDefinition.CreateModule("Mod", ModuleKind.Dll);
-    var game = new AssemblyNameReference("assembly_valheim", new Version());
-    module.AssemblyReferences.Add(game);
-    var type = new TypeDefinition("", "Mod", TypeAttributes.Public, module.TypeSystem.Object);
-    module.Types.Add(type);
-    type.Methods.Add(Method(module, "Run"));
-    var il = type.Methods[0].Body.GetILProcessor();
-    foreach (var name in new[] { "Heal", "Damage" }) {
-      var old = new MethodReference(name, module.TypeSystem.Void, new TypeReference("", "Character", module, game));
-      old.Parameters.Add(new ParameterDefinition(module.TypeSystem.Int32));
+    module.Types[0].Methods.Add(Method(module, "Run"));
+    var il = module.Types[0].Methods[0].Body.GetILProcessor();
+    foreach (var called in Game(1).MainModule.Types[1].Methods) {
       il.Emit(OpCodes.Ldc_I4_1);
-      il.Emit(OpCodes.Call, old);
+      il.Emit(OpCodes.Call, module.ImportReference(called));
     }
     il.Emit(OpCodes.Ret);
     return module.Assembly;
