@@ -25,7 +25,7 @@ namespace ValheimThreeCompatibility {
     /// </summary>
     private void Retarget() {
       foreach (var method in target.MainModule.GetTypes().SelectMany(t => t.Methods).Where(m => m.HasBody)) {
-        method.Body.SimplifyMacros();
+        var changed = false;
         foreach (var call in method.Body.Instructions.ToArray()) {
           var old = call.Operand as MethodReference;
           if (old == null || !String.Equals(old.DeclaringType.Scope.Name, game.Name.Name, StringComparison.Ordinal))
@@ -37,6 +37,9 @@ namespace ValheimThreeCompatibility {
           var current = matches.Where(m => m.Parameters.Skip(old.Parameters.Count).All(p => p.HasConstant)).ToArray();
           if (current.Length != 1)
             throw new InvalidOperationException("No single game method takes the call to " + old.FullName + ".");
+          if (!changed)
+            method.Body.SimplifyMacros();
+          changed = true;
           var loads = current[0].Parameters.Skip(old.Parameters.Count).Select(p => Load(p.Constant)).ToList();
           loads.Add(Instruction.Create(call.OpCode, target.MainModule.ImportReference(current[0])));
           // The call becomes the first load, so that branches to the call still reach the loads.
@@ -45,7 +48,8 @@ namespace ValheimThreeCompatibility {
           for (var n = loads.Count - 1; n > 0; n--)
             method.Body.GetILProcessor().InsertAfter(call, loads[n]);
         }
-        method.Body.OptimizeMacros();
+        if (changed)
+          method.Body.OptimizeMacros();
       }
     }
 

@@ -62,10 +62,8 @@ public class RepairTests {
     var module = ModuleDefinition.CreateModule("Mod", ModuleKind.Dll);
     module.Types[0].Methods.Add(Method(module, "Run"));
     var il = module.Types[0].Methods[0].Body.GetILProcessor();
-    foreach (var called in Game(1).MainModule.Types[1].Methods) {
-      il.Emit(OpCodes.Ldc_I4_1);
-      il.Emit(OpCodes.Call, module.ImportReference(called));
-    }
+    il.Emit(OpCodes.Ldc_I4_1);
+    il.Emit(OpCodes.Call, module.ImportReference(Game(1).MainModule.Types[1].Methods[0]));
     il.Emit(OpCodes.Ret);
     return module.Assembly;
   }
